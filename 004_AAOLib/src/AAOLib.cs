@@ -1,0 +1,108 @@
+namespace AAOLib
+{
+    public enum AAO_ENUM_SECURITY_MODE
+    {
+        AAO_ENUM_SECURITY_MODE_SINGLEUSER,
+        AAO_ENUM_SECURITY_MODE_INTEGRATED,
+        AAO_ENUM_SECURITY_MODE_MIXEDMODE
+    }
+
+    /// <summary>
+    /// With no explicit values, each member's value is its position, from OFF = 0 to READY = 7. Add
+    /// new states only at the end.
+    /// </summary>
+    public enum AAO_ENUM_DEVSTATUS
+    {
+        AAO_ENUM_DEVSTATUS_OFF,
+        AAO_ENUM_DEVSTATUS_FAULT,
+        AAO_ENUM_DEVSTATUS_SHUTDOWN,
+        AAO_ENUM_DEVSTATUS_INIT,
+        AAO_ENUM_DEVSTATUS_STANDBY,
+        AAO_ENUM_DEVSTATUS_EQUILDOWN,
+        AAO_ENUM_DEVSTATUS_EQUILUP,
+        AAO_ENUM_DEVSTATUS_READY
+    }
+
+    public enum AAO_ENUM_METHODSTATUS
+    {
+        AAO_ENUM_MTDSTATUS_ERROR = 0,
+        AAO_ENUM_MTDSTATUS_ABORT = 5,
+        AAO_ENUM_MTDSTATUS_IDLE = 10,
+        AAO_ENUM_MTDSTATUS_DOWNLOAD = 20,
+        AAO_ENUM_MTDSTATUS_EQUIL = 40,
+        AAO_ENUM_MTDSTATUS_READY = 50,
+        AAO_ENUM_MTDSTATUS_WAIT = 60,
+        AAO_ENUM_MTDSTATUS_RUN = 80
+    }
+
+    public enum AAO_ENUM_MSMETHODSTATUS
+    {
+        AAO_ENUM_MSMTDSTATUS_ABORT = 5,
+        AAO_ENUM_MSMTDSTATUS_IDLE = 10,
+        AAO_ENUM_MSMTDSTATUS_DOWNLOAD = 20,
+        AAO_ENUM_MSMTDSTATUS_WAITFORINJECT = 60,
+        /// <summary>
+        /// Implicit members take the previous value plus one, so this is 61, and PAUSED through
+        /// STOPPING below are 81 to 85.
+        /// </summary>
+        AAO_ENUM_MSMTDSTATUS_WAITFORMANUALSTART,
+        AAO_ENUM_MSMTDSTATUS_SCANNING = 80,
+        AAO_ENUM_MSMTDSTATUS_PAUSED,
+        AAO_ENUM_MSMTDSTATUS_PAUSEFORRESUPDATE,
+        AAO_ENUM_MSMTDSTATUS_RESUMEFROMRESUPDATE,
+        AAO_ENUM_MSMTDSTATUS_PROCEEDFROMMANUALSTART,
+        AAO_ENUM_MSMTDSTATUS_STOPPING,
+        /// <summary>
+        /// The explicit 40 restarts the count, so the two WAITFORDCORPOL members are 41 and 42.
+        /// Moving any implicit member here changes its value.
+        /// </summary>
+        AAO_ENUM_MSMTDSTATUS_EQUILIBRATE = 40,
+        AAO_ENUM_MSMTDSTATUS_WAITFORDCORPOL_START,
+        AAO_ENUM_MSMTDSTATUS_WAITFORDCORPOL_EQUIL
+    }
+
+    public enum AAO_ENUM_DRIVERSYNCMSG
+    {
+        AAO_ENUM_DRIVERSYNCMSG_CONNECT = 0,
+        AAO_ENUM_DRIVERSYNCMSG_PRERUN = 1,
+        AAO_ENUM_DRIVERSYNCMSG_READY = 2,
+        AAO_ENUM_DRIVERSYNCMSG_INJECT = 3,
+        AAO_ENUM_DRIVERSYNCMSG_RUN = 4,
+        AAO_ENUM_DRIVERSYNCMSG_PEAK_PARK_START = 5,
+        AAO_ENUM_DRIVERSYNCMSG_PEAK_PARK_END = 6,
+        AAO_ENUM_DRIVERSYNCMSG_NEXT_EXP = 7,
+        AAO_ENUM_DRIVERSYNCMSG_ABORT = 8,
+        AAO_ENUM_DRIVERSYNCMSG_POSTRUN = 9,
+        AAO_ENUM_DRIVERSYNCMSG_ENDRUN = 10,
+        AAO_ENUM_DRIVERSYNCMSG_OFF = 11,
+        AAO_ENUM_DRIVERSYNCMSG_DISCONNECT = 12,
+        AAO_ENUM_DRIVERSYNCMSG_PEAK_IDA_START = 13,
+        AAO_ENUM_DRIVERSYNCMSG_PEAK_IDA_END = 14,
+        AAO_ENUM_DRIVERSYNCMSG_ABORT_MISSING_VIAL = 15
+    }
+
+    /// <summary>
+    /// NEITHER through NOBATCH are 0 to 4, and BOTH's value 3 equals START | END.
+    /// </summary>
+    public enum AAO_ENUM_BATCHFLAG
+    {
+        AAO_ENUM_BATCHFLAG_NEITHER,
+        AAO_ENUM_BATCHFLAG_START,
+        AAO_ENUM_BATCHFLAG_END,
+        AAO_ENUM_BATCHFLAG_BOTH,
+        AAO_ENUM_BATCHFLAG_NOBATCH
+    }
+
+    public enum AAO_ENUM_MSTICEVENT
+    {
+        AAO_ENUM_MSACQDATAEVENTS_NULL = 0,
+        AAO_ENUM_MSACQDATAEVENTS_SCANSTART = 1,
+        AAO_ENUM_MSACQDATAEVENTS_SCANDATA = 2,
+        AAO_ENUM_MSACQDATAEVENTS_SCANSTOP = 3
+    }
+
+    public enum AAO_ENUM_MSPARAMVERSION
+    {
+        AAO_ENUM_MSPARAMVERSION_1 = 1
+    }
+}
