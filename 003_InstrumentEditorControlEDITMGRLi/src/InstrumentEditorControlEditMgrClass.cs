@@ -15,6 +15,26 @@ namespace InstrumentEditorControlEDITMGRLib
 	[ComSourceInterfaces("InstrumentEditorControlEDITMGRLib._DInstrumentEditorControlEditMgrEvents\0\0")]
 	public class InstrumentEditorControlEditMgrClass : _DInstrumentEditorControlEditMgr, InstrumentEditorControlEditMgr, _DInstrumentEditorControlEditMgrEvents_Event
 	{
+		[DispId(1)]
+		public virtual extern string Method
+		{
+			[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+			[return: MarshalAs(UnmanagedType.BStr)]
+			get;
+			[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+			[param: MarshalAs(UnmanagedType.BStr)]
+			set;
+		}
+
+		[DispId(2)]
+		public virtual extern bool Modified
+		{
+			[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+			get;
+			[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+			set;
+		}
+
 		/// <summary>
 		/// PreserveSig means a failing HRESULT is not turned into an exception, so callers get no
 		/// error signal from these calls.

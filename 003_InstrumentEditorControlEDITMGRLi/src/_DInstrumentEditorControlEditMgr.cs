@@ -13,6 +13,26 @@ namespace InstrumentEditorControlEDITMGRLib
 	[Guid("7990F63C-D5AF-4F13-94C9-A46B1EDB4F68")]
 	public interface _DInstrumentEditorControlEditMgr
 	{
+		[DispId(1)]
+		string Method
+		{
+			[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+			[return: MarshalAs(UnmanagedType.BStr)]
+			get;
+			[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+			[param: MarshalAs(UnmanagedType.BStr)]
+			set;
+		}
+
+		[DispId(2)]
+		bool Modified
+		{
+			[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+			get;
+			[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+			set;
+		}
+
 		/// <summary>
 		/// DispId -552 is the standard DISPID_ABOUTBOX, invoked to show the control's about box.
 		/// </summary>
