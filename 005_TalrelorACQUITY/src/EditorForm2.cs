@@ -12,8 +12,6 @@ using AAOLib;
 using AcqMethodSvrLib;
 using VendorAppMethodSvr;
 using Talrelor.ACQUITY;
-using Talrelor.ACQUITY.Utilities;
-using Talrelor.ACQUITY.DataAccessHelper;
 
 namespace Talrelor.ACQUITY
 {
@@ -160,9 +158,11 @@ namespace Talrelor.ACQUITY
             openFileDialog.Filter = this.damMethodFilter;
             if (openFileDialog.ShowDialog() == DialogResult.OK)
             {
+                // Paths are parsed at backslashes; a dialog off Windows returns them with "/".
+                openFileDialog.FileName = openFileDialog.FileName.Replace(Path.DirectorySeparatorChar, '\\');
                 string fileExtention = openFileDialog.FileName.Substring(openFileDialog.FileName.LastIndexOf(".") + 1);
-                // The comparison is case-sensitive, so "A.DAM" takes the raw text branch.
-                if(fileExtention == "dam")
+                // The comparison ignores case, so "A.DAM" is opened as a .dam too.
+                if(fileExtention.ToLower() == "dam")
                 {
                     string fullFileName = openFileDialog.FileName.Substring(openFileDialog.FileName.LastIndexOf("\\") + 1);
                     // "...\\Acquisition Methods\\Gradient1.dam" gives fullFileName "Gradient1.dam"
@@ -223,6 +223,7 @@ namespace Talrelor.ACQUITY
         /// </summary>
         public void SaveXml(string fileName)
         {
+            fileName = fileName.Replace(Path.DirectorySeparatorChar, '\\');
             if (fileName.Contains("*"))
             {
                 fileName = fileName.Replace("*", "");
@@ -538,6 +539,7 @@ namespace Talrelor.ACQUITY
             this.Name = "EditorForm2";
             this.Text = "Talrelor Method Editor";
             this.Load += new System.EventHandler(this.EditorForm_Load);
+            this.Deactivate += new System.EventHandler(this.EditorForm_Deactivate);
             ((System.ComponentModel.ISupportInitialize)(this.axInstrumentEditorControlEditMgr1)).EndInit();
             this.menuStrip1.ResumeLayout(false);
             this.menuStrip1.PerformLayout();
