@@ -48,7 +48,7 @@ namespace AAOLib
                 throw new UnauthorizedAccessException("Logon refused for " + domainName + "\\" + userName);
             userTypes = string.Empty;
             string handle = Guid.NewGuid().ToString("B");
-            Calls.Record("Logon", computerName, domainName + "\\" + userName, appGuid, handle);
+            Calls.Record("Logon", handle, domainName + "\\" + userName, appGuid, computerName);
             return handle;
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for the LC instrument's system client: a simulated system whose state all instances
 // share. Offline until Initialize, then Idle; Run goes Injecting for a second, Running for the
-// method's RunTime, then On_Ready; Stop goes back to Idle; flow and lamp both off is Standby. The
+// method's RunTime, then On_Ready; Stop goes back to Idle, its data up to then still readable; flow and lamp both off is Standby. The
 // data of each channel is computed from the time since the run began, with a peak in mid-run.
 // What the driver asks of it is kept in Calls.
 using System;
@@ -41,6 +41,10 @@ namespace Talrelor.ACQUITY
         private static double runSeconds;
         private static DateTime runBegan;
         /// <summary>
+        /// When the run was stopped; its data up to then can still be read.
+        /// </summary>
+        private static DateTime? runStopped;
+        /// <summary>
         /// Points sent of each channel of the run, by channel ID; absent until its header is sent.
         /// </summary>
         private static Dictionary<int, int> pointsSent = new Dictionary<int, int>();
@@ -57,7 +61,7 @@ namespace Talrelor.ACQUITY
             {
                 double seconds = (DateTime.Now - runBegan).TotalSeconds;
                 if (!initialized) state = SystemState.SystemStateOffline;
-                else if (runChannels == null) state = (flow || lamp) ? SystemState.SystemStateIdle : SystemState.SystemStateStandby;
+                else if (runChannels == null || runStopped != null) state = (flow || lamp) ? SystemState.SystemStateIdle : SystemState.SystemStateStandby;
                 else if (seconds < injectingSeconds) state = SystemState.SystemStateInjecting;
                 else if (seconds < injectingSeconds + runSeconds) state = SystemState.SystemStateRunning;
                 else state = SystemState.SystemStateOn_Ready;
@@ -90,13 +94,14 @@ namespace Talrelor.ACQUITY
                 pointsSent.Clear();
                 flow = lamp = true;
                 runBegan = DateTime.Now;
+                runStopped = null;
             }
             Calls.Record("Run", method, runInformation);
         }
 
         public void Stop()
         {
-            lock (sync) runChannels = null;
+            lock (sync) runStopped = runStopped ?? DateTime.Now;
             Calls.Record("Stop");
         }
 
@@ -167,7 +172,7 @@ namespace Talrelor.ACQUITY
                         }
                         pointsSent[channelID] = 0;
                     }
-                    double running = Math.Min(Math.Max((DateTime.Now - runBegan).TotalSeconds - injectingSeconds, 0), runSeconds);
+                    double running = Math.Min(Math.Max(((runStopped ?? DateTime.Now) - runBegan).TotalSeconds - injectingSeconds, 0), runSeconds);
                     int due = (int)(running * rate);
                     for (int point = pointsSent[channelID]; point < due; point++)
                     {

@@ -8,9 +8,6 @@ using System.Text;
 using AAOLib;
 using AAOBatchLib;
 using Talrelor.ACQUITY;
-using Talrelor.ACQUITY.ExceptionHandling;
-using Talrelor.ACQUITY.DataObjects.Logging;
-using Talrelor.ACQUITY.Utilities;
 using System.Xml;
 
 namespace Talrelor.ACQUITY
@@ -209,6 +206,38 @@ namespace Talrelor.ACQUITY
         private string[] nonAAODataRates;
         private string[] AAODataRates;
         private System.Threading.Thread dataThread;
+
+        /// <summary>
+        /// Readies the shared instrument and printer clients on first use and subscribes to the
+        /// shared access object's events.
+        /// </summary>
+        public AcquityAAOConnection()
+        {
+            loggedOnEvent = new ManualResetEvent(false);
+            timerDelegate = new System.Threading.TimerCallback(statusTimer_Callback);
+            if (system == null)
+            {
+                system = new InstrumentSystemClient();
+                system.Initialize(options);
+            }
+            if (printer == null)
+            {
+                printer = new InstrumentSystemClient();
+                printer.Initialize(printOptions);
+            }
+            // Data rates the acquisition program does not take, rewritten to one it does.
+            nonAAODataRates = new string[] { "<SamplingRate>80</SamplingRate>", "<SamplingRate>40</SamplingRate>" };
+            AAODataRates = new string[] { "<SamplingRate>20</SamplingRate>", "<SamplingRate>20</SamplingRate>" };
+
+            AAOObject.AAOEventProjectChange += AAO_AAOEventProjectChange;
+            AAOObject.AAOEventDriverSyncMsg += AAO_AAOEventDriverSyncMsg;
+            AAOObject.AAOEventMethodInfo2 += AAO_AAOEventMethodInfo2;
+            AAOObject.AAOEventDriverSampleInfo2 += AAO_AAOEventDriverSampleInfo2;
+            AAOObject.AAOEventSampleChangeStatus += AAO_AAOEventSampleChangeStatus;
+            AAOObject.AAOEventSampleStartTime += AAO_AAOEventSampleStartTime;
+            AAOObject.AAOEventInsertBatch += AAO_AAOEventInsertBatch;
+            AAOObject.AAOEventQueueSnapshot += AAO_AAOEventQueueSnapshot;
+        }
 
         /// <summary>
         /// Asks for the security mode up to 20 times, one second apart, while the AAO object is not
@@ -454,15 +483,13 @@ namespace Talrelor.ACQUITY
             if (!IsPrimaryUser)
                 return;
 
-            // In simulation a run ends by itself a while after SAMPLEOUT. Seconds is the seconds
-            // part of the elapsed time, not the total, so the test only holds during seconds 31-59
-            // of each minute.
+            // In simulation a run ends by itself some 30 s after SAMPLEOUT.
             if (AcquityAAO.Simulate && IsConnected)
             {
                 if (currentState == SystemState.SystemStateRunning)
                 {
                     DateTime now = DateTime.Now;
-                    if ((now - runStartTime).Seconds > 30)
+                    if ((now - runStartTime).TotalSeconds > 30)
                     {
                         currentState = SystemState.SystemStateIdle;
                         AAOObject.SendSync(AAOHandle, AAO_ENUM_DRIVERSYNCMSG.AAO_ENUM_DRIVERSYNCMSG_POSTRUN_COMPLETE, 0);
@@ -1446,7 +1473,7 @@ namespace Talrelor.ACQUITY
 
                 XmlElement xmlElement = doc.DocumentElement;
 
-                string info = printer.PrintMethod(methodXml, PrintFormat.TEXT);
+                string info = printer.PrintMethod(methodXml, PrintFormat.fmtText);
                 info = info.Replace("\r\n", ",");
                 info = volumeUl + info;
 
