@@ -13,12 +13,12 @@ namespace AxInstrumentEditorControlEDITMGRLib
         private object ocx;
         private AboutBoxDelegate aboutBox;
 
+        /// <summary>
+        /// Off Windows no control is looked up by its class id: EndInit creates the stand-in editor.
+        /// </summary>
         public AxHost(string clsid)
         {
-            Clsid = clsid;
         }
-
-        public string Clsid { get; private set; }
 
         public System.Windows.Forms.AxHost.State OcxState { get; set; }
 
@@ -82,10 +82,7 @@ namespace AxInstrumentEditorControlEDITMGRLib
         {
             public ClsidAttribute(string clsid)
             {
-                Value = clsid;
             }
-
-            public string Value { get; private set; }
         }
 
         public class InvalidActiveXStateException : Exception
