@@ -17,11 +17,11 @@ namespace Talrelor.ACQUITY
         public static bool Simulate = Convert.ToBoolean(ConfigurationManager.AppSettings["Simulate"] ?? bool.FalseString);
 
         /// <summary>
-        /// Names a user as "domain\user", as the logged-on users are kept.
+        /// Names a user as the logged-on users are kept, so the two can be compared.
         /// </summary>
         public static string GetUserKey(string domain, string user)
         {
-            return domain + "\\" + user;
+            return AAORegManager.UserKey(domain, user);
         }
 
         /// <summary>

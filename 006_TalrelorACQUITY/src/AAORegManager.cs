@@ -89,7 +89,10 @@ namespace Talrelor.ACQUITY
 			}
 		}
 
-		private static string UserKey(string domain, string user)
+		/// <summary>
+		/// Names a user as the credentials and logged-on users are kept: "domain\user".
+		/// </summary>
+		public static string UserKey(string domain, string user)
 		{
 			return domain + "\\" + user;
 		}
