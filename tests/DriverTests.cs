@@ -215,6 +215,10 @@ namespace Tests
             setup.LoadXml(instrument.PlateSetup);
             Assert.Equal(new[] { "1:ANSI-96well2mL", "2:ANSI-96well2mL" },
                 setup.SelectNodes("/PlateSetup/Plates/Plate").Cast<XmlNode>().Select(p => p["Position"].InnerText + ":" + p["PlateDef"]["Name"].InnerText));
+
+            // A sample that cannot be read takes the default injection, not the next sample's.
+            aao.RaiseDriverSampleInfo2(new AAOBatch("B", null, Sample("D,5", 4f, "ANSI-96well2mL", "1")), AAO_ENUM_BATCHFLAG.AAO_ENUM_BATCHFLAG_NEITHER);
+            Assert.Equal("<RunInformation><Injection><Volume>10.0</Volume><Location>1:A,1</Location></Injection><Injection><Volume>4.0</Volume><Location>1:D,5</Location></Injection></RunInformation>", Inject(connection));
         }
 
         [Fact]

@@ -174,6 +174,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(methods, "Empty.dam"), string.Empty);
             File.WriteAllText(Path.Combine(methods, "Gradient.DAM"), string.Empty);
             File.WriteAllText(Path.Combine(methods, "Raw.method"), "<InstrumentMethod><RunTime>7</RunTime></InstrumentMethod>");
+            File.WriteAllText(Path.Combine(methods, "Broken.dam"), "not a method");
             EditorForm2 form = ShowEditor();
             Editor(form).Method = method;
             form.SaveXml(Path.Combine(methods, "Gradient.DAM"));
@@ -183,9 +184,19 @@ namespace Tests
             Assert.Equal(method, Editor(form).Method);
             Assert.Equal("Talrelor Method Editor - Gradient", form.Text);
 
+            // A .dam that cannot be read is reported and changes neither the method nor the caption.
+            using (Modal modal = Answering("Broken.dam"))
+            {
+                form.OnFileOpen(null, null);
+                Assert.StartsWith("The method could not be opened: ", modal.Seen.Last());
+            }
+            Assert.Equal(method, Editor(form).Method);
+            Assert.Equal("Talrelor Method Editor - Gradient", form.Text);
+
+            // A raw method names no .dam: the caption is Untitled, so Save cannot write it into Gradient.
             using (Answering("Raw.method")) form.OnFileOpen(null, null);
             Assert.Equal("<InstrumentMethod><RunTime>7</RunTime></InstrumentMethod>", Editor(form).Method);
-            Assert.Equal("Talrelor Method Editor - Gradient", form.Text);
+            Assert.Equal("Talrelor Method Editor - Untitled", form.Text);
 
             using (Answering("Empty.dam")) form.OnFileOpen(null, null);
             Assert.Contains("<RunTime>1.0</RunTime>", Editor(form).Method);
@@ -212,6 +223,25 @@ namespace Tests
             Assert.Equal(method, Encoding.ASCII.GetString((byte[])part.HiddenMethodData));
             Assert.Contains("<Parameter name=\"RunTime\" value=\"2.5\" />", Encoding.ASCII.GetString((byte[])part.MethodData));
             Assert.Contains("InjectionVolumeRange=\"29999.9 0 10\"", File.ReadAllText(Path.Combine(methods, "Isocratic.dam")));
+
+            // Without the stylesheet nothing is written, the failure is shown and the caption stays unsaved.
+            string stylesheet = Path.Combine(AcquitySettings.HTMLDirectory, "ACQ-AAO", "FieldDefToAcqMethod.xslt");
+            string written = File.ReadAllText(Path.Combine(methods, "Isocratic.dam"));
+            File.Move(stylesheet, stylesheet + ".away");
+            try
+            {
+                using (Modal modal = Answering(null))
+                {
+                    form.OnFileSave(null, null);
+                    Assert.StartsWith("The method could not be saved: ", modal.Seen.Last());
+                }
+            }
+            finally
+            {
+                File.Move(stylesheet + ".away", stylesheet);
+            }
+            Assert.Equal(written, File.ReadAllText(Path.Combine(methods, "Isocratic.dam")));
+            Assert.Equal("Talrelor Method Editor - Isocratic*", form.Text);
         }
 
         [Fact]

@@ -366,7 +366,9 @@ namespace Talrelor.ACQUITY
                         catch (Exception) { }
                     }
 
-                    // Status is pushed every 2 s from the first interval on.
+                    // Status is pushed every 2 s from the first interval on, by one timer a
+                    // connection even when the user logs on again.
+                    if (statusTimer != null) statusTimer.Dispose();
                     statusTimer = new System.Threading.Timer(timerDelegate,
                         null, statusIntervalInMS, statusIntervalInMS);
                 }
@@ -903,8 +905,7 @@ namespace Talrelor.ACQUITY
         /// <summary>
         /// Stores the method for the next run. With no file name, the method comes as ASCII bytes
         /// in hiddenMethodData. Otherwise it is read from the file and its data rates are
-        /// rewritten; a missing file keeps the previous method, and the XML is still loaded and
-        /// then fails on RunTime.
+        /// rewritten; a missing file keeps the previous method and run time.
         /// </summary>
         private void AAO_AAOEventMethodInfo2(string methodFilename, object methodData, object hiddenMethodData)
         {
@@ -939,8 +940,9 @@ namespace Talrelor.ACQUITY
 
                 XmlElement xmlElement = doc.DocumentElement;
                 // RunTime must be present and parse as a float; each DataChannel of the next run
-                // uses it.
-                currentRuntime = System.Convert.ToSingle(xmlElement["RunTime"].InnerText);
+                // uses it. A missing file keeps the previous one.
+                if (xmlElement != null)
+                    currentRuntime = System.Convert.ToSingle(xmlElement["RunTime"].InnerText);
             }
 
             stopWatch.Stop();
@@ -950,7 +952,7 @@ namespace Talrelor.ACQUITY
         /// <summary>
         /// Rebuilds the injection list from the batch for every non-single sample event. Sample
         /// numbers are 1-based and taken from set 1; a sample that cannot be read is logged and
-        /// left out, which shifts later entries up.
+        /// takes the default injection, so later entries keep their places.
         /// </summary>
         private void AAO_AAOEventDriverSampleInfo2(object pAAOBatch, AAO_ENUM_BATCHFLAG batchFlag)
         {
@@ -1016,6 +1018,7 @@ namespace Talrelor.ACQUITY
                         {
                             string debugString = string.Format("Error getting index {0} for injectionList", sampleNum);
                             TraceLog.Write(System.Diagnostics.TraceLevel.Error, debugString, "AnalystServer");
+                            injectionList.Add(new AnalystInjection());
                         }
                     }
                 }

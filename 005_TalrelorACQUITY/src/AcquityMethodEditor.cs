@@ -100,6 +100,7 @@ namespace Talrelor.ACQUITY
                     DomainaneCache = new String[DomainValues.Length + 1];
                     DomainValues.CopyTo(DomainaneCache, 0);
                     DomainaneCache[DomainValues.Length] = computerName;
+                    DomainCache.Close();
                 }
                 else
                 {
@@ -159,6 +160,7 @@ namespace Talrelor.ACQUITY
                                 }
                             }
                         }
+                        logonFormIM.Dispose();
                     }
                 }
                 else

@@ -88,6 +88,7 @@ namespace Talrelor.ACQUITY
                 AAOHandle = aaoHandle;
                 baseCaption = this.Text;
                 Microsoft.Win32.RegistryKey InstallPath = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\PE Sciex\\Analyst\\Companion Software\\{3305D9CB-DC54-4f36-84FC-045B4679258A}");
+                if (InstallPath != null) InstallPath.Close();
 
                 Utilities.DemandLoad();
                 
@@ -106,7 +107,8 @@ namespace Talrelor.ACQUITY
             }
             catch (Exception e)
             {
-                //continue
+                // A form that could not be set up is not shown half-initialized.
+                throw;
             }
         }
 
@@ -168,14 +170,16 @@ namespace Talrelor.ACQUITY
                     // "...\\Acquisition Methods\\Gradient1.dam" gives fullFileName "Gradient1.dam"
                     // and caption "Gradient1". AAO gets only the bare file name.
                     string fileName = fullFileName.Substring(0,fullFileName.LastIndexOf("."));
-                    this.SetFormCaption(fileName);
                     method = OpenMethod(fullFileName);
+                    // A .dam that cannot be read leaves the editor and its caption as they were.
+                    if (method == null) return;
+                    this.SetFormCaption(fileName);
                 }
                 else
                 {
-                    // Opening a non-.dam file leaves the caption unchanged, so a later Save
-                    // targets the previously named .dam.
                     method = File.ReadAllText(openFileDialog.FileName);
+                    // A non-.dam file names no .dam, so a later Save goes through Save As.
+                    this.SetFormCaption(this.methodUntitled);
                 }
                 if(string.IsNullOrEmpty(method))
                 {
@@ -228,7 +232,9 @@ namespace Talrelor.ACQUITY
             {
                 fileName = fileName.Replace("*", "");
             }
-            if(!File.Exists(fileName))
+            // SaveMethod writes the bare file name in the current project, so a .dam elsewhere is
+            // refused too.
+            if(!File.Exists(fileName) || string.Compare(fileName.Substring(0, fileName.LastIndexOf("\\")), GetAnalystProject().Replace(Path.DirectorySeparatorChar, '\\'), true) != 0)
             {
                 MessageBox.Show("Please select an existing Data Acquisition Method");
             }
@@ -323,13 +329,15 @@ namespace Talrelor.ACQUITY
             }
             catch (Exception ex)
             {
-                //continue
+                // The edits stay unsaved, and the caption says so.
+                this.SetFormCaption(currentFile + "*");
+                MessageBox.Show("The method could not be saved: " + ex.Message);
             }
         }
 
         /// <summary>
-        /// Returns the editor's hidden data, or an empty string on any failure, which the caller
-        /// treats as a new method.
+        /// Returns the editor's hidden data, empty when the file holds none, which the caller
+        /// treats as a new method; null when the file cannot be read.
         /// </summary>
         private string OpenMethod(string fileName) 
         {
@@ -344,7 +352,8 @@ namespace Talrelor.ACQUITY
             }
             catch (Exception ex)
             {
-                //continue
+                MessageBox.Show("The method could not be opened: " + ex.Message);
+                hiddenData = null;
             }
             return hiddenData;
         }
@@ -364,7 +373,7 @@ namespace Talrelor.ACQUITY
         }
 
         /// <summary>
-        /// Returns an empty string on any failure, including a missing stylesheet.
+        /// Throws on any failure, including a missing stylesheet, so that nothing is saved.
         /// </summary>
         private string TransformXml(string xml)
         {
@@ -386,7 +395,7 @@ namespace Talrelor.ACQUITY
             }
             catch (Exception ex)
             { 
-                //continue
+                throw;
             }
             return toReturn;
         }
