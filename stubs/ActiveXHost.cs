@@ -1,6 +1,6 @@
 // Stand-in for ActiveX hosting and for the instrument method editor control. Mono cannot host an
-// ActiveX control off Windows, so this AxHost, found by the wrapper in 002 before the framework's,
-// shows a text box editor that holds the method XML.
+// ActiveX control off Windows, so this AxHost, found by the editor control's wrapper before the
+// framework's, shows a text box editor that holds the method XML.
 using System;
 using System.ComponentModel;
 using System.Windows.Forms;

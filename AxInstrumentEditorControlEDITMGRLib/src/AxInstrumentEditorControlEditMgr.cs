@@ -121,8 +121,7 @@ namespace AxInstrumentEditorControlEDITMGRLib
             {
                 throw new AxHost.InvalidActiveXStateException("Initialize", AxHost.ActiveXInvokeKind.MethodInvoke);
             }
-            bool retVal =  this.ocx.Initialize(options);
-            return retVal;
+            return this.ocx.Initialize(options);
         }
         
         /// <summary>
@@ -135,8 +134,7 @@ namespace AxInstrumentEditorControlEDITMGRLib
             {
                 throw new AxHost.InvalidActiveXStateException("Show", AxHost.ActiveXInvokeKind.MethodInvoke);
             }
-            bool retVal =  this.ocx.Show(method);
-            return retVal;
+            return this.ocx.Show(method);
         }
         
         public virtual void NewMethodWithConfig(string configXML)

@@ -12,9 +12,9 @@ namespace InstrumentEditorControlEDITMGRLib
         private void Init()
         {
             IConnectionPoint pCP = null;
-            Guid g = new Guid(new byte[] { 0xa9, 90, 0x71, 0x12, 180, 0x42, 140, 0x4d, 0x88, 0xc4, 1, 0xab, 0x73, 0xbb, 0x55, 190 });
+            Guid g = typeof(_DInstrumentEditorControlEditMgrEvents).GUID;
             m_ConnectionPointContainer.FindConnectionPoint(ref g, out pCP);
-            this.m_ConnectionPoint = (IConnectionPoint)pCP;
+            this.m_ConnectionPoint = pCP;
             this.m_aEventSinkHelpers = new ArrayList();
         }
         public _DInstrumentEditorControlEditMgrEvents_EventProvider(object pContainer)
