@@ -237,10 +237,6 @@ namespace AAOBatchLib
         string BatchName { get; }
     }
 
-    public interface IAAO_BatchSetObj
-    {
-    }
-
     public interface IAAO_BatchSampleObj
     {
         string get_SamplePosition(int set, int sample);
@@ -260,7 +256,7 @@ namespace AAOBatchLib
     /// <summary>
     /// A batch of one set, its samples numbered from 1.
     /// </summary>
-    public class AAOBatch : IAAO_BatchObj, IAAO_BatchSetObj, IAAO_BatchSampleObj
+    public class AAOBatch : IAAO_BatchObj, IAAO_BatchSampleObj
     {
         private readonly BatchSample[] samples;
 

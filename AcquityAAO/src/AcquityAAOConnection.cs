@@ -242,7 +242,7 @@ namespace Talrelor.ACQUITY
         /// <summary>
         /// Asks for the security mode up to 20 times, one second apart, while the AAO object is not
         /// yet answering; returns -1 if every attempt fails, which Logon treats like any mode other
-        /// than 2.
+        /// than mixed mode.
         /// </summary>
         private int GetAAOSecurityMode()
         {
@@ -289,9 +289,9 @@ namespace Talrelor.ACQUITY
                     return false;
                 }
 
-                // Mode 2 logs on with the user's own credentials; every other mode uses empty
+                // Mixed mode logs on with the user's own credentials; every other mode uses empty
                 // credentials and only the driver GUID.
-                if (securityMode == 2)
+                if (securityMode == (int)AAO_ENUM_SECURITY_MODE.AAO_ENUM_SECURITY_MODE_MIXEDMODE)
                 {
                     TraceLog.Write(System.Diagnostics.TraceLevel.Error, "Mixed Mode", "Logon");
                     try
@@ -419,13 +419,13 @@ namespace Talrelor.ACQUITY
         /// </summary>
         private void WaitForLoggedOn()
         {
-            WaitHandle.WaitAll(new ManualResetEvent[] { loggedOnEvent }, -1, true);
+            WaitHandle.WaitAll(new ManualResetEvent[] { loggedOnEvent }, Timeout.Infinite, true);
 
             if (!isConnected)
             {
                 AAOObject.SendSync(AAOHandle, AAO_ENUM_DRIVERSYNCMSG.AAO_ENUM_DRIVERSYNCMSG_CONNECT, 0);
 
-                SendState(Talrelor.ACQUITY.SystemState.SystemStateIdle);
+                SendState(SystemState.SystemStateIdle);
 
                 #region Temporary detail status XML (pending SCIEX support for displaying detail status).  For ACQUITY AAO 1.6
 
@@ -527,7 +527,7 @@ namespace Talrelor.ACQUITY
         /// Maps instrument states to the brief status the acquisition program shows. Standby and
         /// unknown states send nothing, and the log records only changes of state.
         /// </summary>
-        private void SendState(Talrelor.ACQUITY.SystemState state)
+        private void SendState(SystemState state)
         {
             if (isConnected || isLoggedOn)
             {
@@ -788,7 +788,7 @@ namespace Talrelor.ACQUITY
 
                         // Stops the status timer before logging off so no callback reports status
                         // for a handle that is going away.
-                        statusTimer.Change(-1, -1);
+                        statusTimer.Change(Timeout.Infinite, Timeout.Infinite);
                         Logoff();
 
                         IsRunning = false;
@@ -977,7 +977,6 @@ namespace Talrelor.ACQUITY
                 if (batchFlag != AAO_ENUM_BATCHFLAG.AAO_ENUM_BATCHFLAG_SINGLE)
                 {
                     IAAO_BatchSampleObj batchSample = (IAAO_BatchSampleObj)pAAOBatch;
-                    IAAO_BatchSetObj batchSet = (IAAO_BatchSetObj)pAAOBatch;
                     IAAO_BatchObj batch = (IAAO_BatchObj)pAAOBatch;
 
 
@@ -1324,7 +1323,7 @@ namespace Talrelor.ACQUITY
                                     AAOObject.LogExtDADData(AAOHandle, 0, dataChannels[i].InterpolatedSpectralStart,
                                                                     dataChannels[i].AAOSpectralStop,
                                                                     dataChannels[i].AAOSpectralStep,
-                                                                    (float)dataChannels[i].XSamplingInterval,
+                                                                    dataChannels[i].XSamplingInterval,
                                                                     dataChannels[i].AAONumSignals,
                                                                     dataChannels[i].AAOSignalDataWavelengths,
                                                                     dataChannels[i].XSamplingInterval, 
@@ -1349,7 +1348,7 @@ namespace Talrelor.ACQUITY
                         try
                         {
                             AAOObject.LogExtADCData(AAOHandle, numberOf2DChannels,
-                                (float)dataChannels[0].XSamplingInterval,
+                                dataChannels[0].XSamplingInterval,
                                 displayNames2D, yUnits2D, descriptions2D,
                                                  dataChannels[0].XSamplingInterval,
                                                  interpBlendedData);
@@ -1473,8 +1472,6 @@ namespace Talrelor.ACQUITY
                 string volumeUl = ",Injection Volume:" + currentInjectionVolume.ToString("F1") + " uL,,";
 
                 doc.LoadXml(methodXml);
-
-                XmlElement xmlElement = doc.DocumentElement;
 
                 string info = printer.PrintMethod(methodXml, PrintFormat.fmtText);
                 info = info.Replace("\r\n", ",");
