@@ -14,11 +14,7 @@ using VendorAppMethodSvr;
 
 namespace AAOLib
 {
-    public interface IAAO_Method
-    {
-    }
-
-    public class AnalystAccessObjectClass : IAAO_Method
+    public class AnalystAccessObjectClass
     {
         public static readonly Stubs.CallLog Calls = new Stubs.CallLog(true);
 

@@ -89,30 +89,29 @@ namespace Talrelor.ACQUITY
                 String currentUserName = AAORegManager.UserName;
                 computerName = System.Environment.MachineName;
 
-                String[] DomainaneCache = new String[] { string.Empty };
+                String[] DomainNameCache = new String[] { string.Empty };
 
                 if (DomainCache != null)
                 {
-                    String[] DomainValues = new String[] { string.Empty };
-                    DomainValues = DomainCache.GetValueNames();
+                    String[] DomainValues = DomainCache.GetValueNames();
                     // Cached domain names followed by the machine name, e.g. {"CORP", "LAB",
                     // computerName}. If the key is absent, the list holds only the machine name.
-                    DomainaneCache = new String[DomainValues.Length + 1];
-                    DomainValues.CopyTo(DomainaneCache, 0);
-                    DomainaneCache[DomainValues.Length] = computerName;
+                    DomainNameCache = new String[DomainValues.Length + 1];
+                    DomainValues.CopyTo(DomainNameCache, 0);
+                    DomainNameCache[DomainValues.Length] = computerName;
                     DomainCache.Close();
                 }
                 else
                 {
-                    DomainaneCache[0] = computerName;
+                    DomainNameCache[0] = computerName;
                 }
 
                 AAO = new AnalystAccessObjectClass();
                 secMode = AAO.GetSecurityMode("");
 
-                // Only mode 2 asks for credentials. Any other value logs on with empty user name,
-                // password and domain.
-                if (secMode == 2)
+                // Only mixed mode asks for credentials. Any other value logs on with empty user
+                // name, password and domain.
+                if (secMode == (int)AAO_ENUM_SECURITY_MODE.AAO_ENUM_SECURITY_MODE_MIXEDMODE)
                 {
                     //try to use saved info
                     if (AAORegManager.IsLastUserCurrentUser)
@@ -135,7 +134,7 @@ namespace Talrelor.ACQUITY
                     {
                         LogonFormIM logonFormIM = new LogonFormIM();
                         logonFormIM.SetParent(this);        
-                        logonFormIM.setDomains(DomainaneCache, currentDomainName, currentUserName);                        
+                        logonFormIM.setDomains(DomainNameCache, currentDomainName, currentUserName);                        
                         // Repeats until a handle is returned or the user cancels. Each retry
                         // reshows the same dialog with its previous entries.
                         while (AAOHandle == string.Empty && !isCanceled)

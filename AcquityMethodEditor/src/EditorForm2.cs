@@ -82,34 +82,24 @@ namespace Talrelor.ACQUITY
         public EditorForm2(AAOLib.AnalystAccessObjectClass aao, string aaoHandle)
         {
             InitializeComponent();
-            try
-            {
-                AAO = aao;
-                AAOHandle = aaoHandle;
-                baseCaption = this.Text;
-                Microsoft.Win32.RegistryKey InstallPath = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\PE Sciex\\Analyst\\Companion Software\\{3305D9CB-DC54-4f36-84FC-045B4679258A}");
-                if (InstallPath != null) InstallPath.Close();
+            AAO = aao;
+            AAOHandle = aaoHandle;
+            baseCaption = this.Text;
 
-                Utilities.DemandLoad();
-                
-                string initializeString = "<Options><RunTimeInMethod>true</RunTimeInMethod><HideAdditionalDataTabs>true</HideAdditionalDataTabs></Options>";
-                // Must run before EditorForm_Load calls Show on the control.
-                this.axInstrumentEditorControlEditMgr1.Initialize(initializeString);
+            Utilities.DemandLoad();
+            
+            string initializeString = "<Options><RunTimeInMethod>true</RunTimeInMethod><HideAdditionalDataTabs>true</HideAdditionalDataTabs></Options>";
+            // Must run before EditorForm_Load calls Show on the control.
+            this.axInstrumentEditorControlEditMgr1.Initialize(initializeString);
 
-                printer = new InstrumentSystemClient();
-                // Initialize the ACQUITY UPLC ISC prior to any attempts to invoke it.
-                string printerInitializeString = "<Options><RunTimeInMethod>true</RunTimeInMethod><HideAdditionalDataTabs>true</HideAdditionalDataTabs></Options>";
-                printer.Initialize(printerInitializeString);
+            printer = new InstrumentSystemClient();
+            // Initialize the ACQUITY UPLC ISC prior to any attempts to invoke it.
+            string printerInitializeString = "<Options><RunTimeInMethod>true</RunTimeInMethod><HideAdditionalDataTabs>true</HideAdditionalDataTabs></Options>";
+            printer.Initialize(printerInitializeString);
 
-                // Started last, so the 500 ms modified poll never touches the control before it is
-                // initialized.
-                timer1.Start();
-            }
-            catch (Exception e)
-            {
-                // A form that could not be set up is not shown half-initialized.
-                throw;
-            }
+            // Started last, so the 500 ms modified poll never touches the control before it is
+            // initialized.
+            timer1.Start();
         }
 
         private void EditorForm_Load(object sender, EventArgs e)
@@ -162,9 +152,9 @@ namespace Talrelor.ACQUITY
             {
                 // Paths are parsed at backslashes; a dialog off Windows returns them with "/".
                 openFileDialog.FileName = openFileDialog.FileName.Replace(Path.DirectorySeparatorChar, '\\');
-                string fileExtention = openFileDialog.FileName.Substring(openFileDialog.FileName.LastIndexOf(".") + 1);
+                string fileExtension = openFileDialog.FileName.Substring(openFileDialog.FileName.LastIndexOf(".") + 1);
                 // The comparison ignores case, so "A.DAM" is opened as a .dam too.
-                if(fileExtention.ToLower() == "dam")
+                if(fileExtension.ToLower() == "dam")
                 {
                     string fullFileName = openFileDialog.FileName.Substring(openFileDialog.FileName.LastIndexOf("\\") + 1);
                     // "...\\Acquisition Methods\\Gradient1.dam" gives fullFileName "Gradient1.dam"
@@ -316,7 +306,6 @@ namespace Talrelor.ACQUITY
                 // "?L".
                 byte[] asciiBytes = Encoding.Convert(unicodeEncoder, asciiEncoder, unicodeBytes);
                 AcqMethod AAOMethod = (AcqMethod)AAO.LoadAnalystMethod(AAOHandle, fileName);
-                IAAO_Method methodPersist = AAO;
                 VendorAppMethod editorMethod = (VendorAppMethod)AAO.FindSWAppMethodObject(AAOHandle, AAOMethod, AcquityMethodEditor.driverGUID);
                 editorMethod.MethodData = asciiBytes;
                 byte[] hiddenByteData = Encoding.Unicode.GetBytes(method);
@@ -325,7 +314,7 @@ namespace Talrelor.ACQUITY
                 // for ASCII content.
                 editorMethod.HiddenMethodData = asciiBytes;
                 editorMethod.SetInjectionVolumeRange(injectionVolumeMax, injectionVolumeMin, injectionVolumeDefault);
-                string methodFileName = AAO.SaveAnalystMethod(AAOHandle, fileName, AAOMethod);
+                AAO.SaveAnalystMethod(AAOHandle, fileName, AAOMethod);
             }
             catch (Exception ex)
             {
@@ -345,7 +334,6 @@ namespace Talrelor.ACQUITY
             try
             {
                 AcqMethod AAOMethod = (AcqMethod)AAO.LoadAnalystMethod(AAOHandle, fileName);
-                IAAO_Method methodPersist = AAO;
                 VendorAppMethod editorMethod = (VendorAppMethod)AAO.FindSWAppMethodObject(AAOHandle, AAOMethod, AcquityMethodEditor.driverGUID);
                 byte[] hiddenRawData = (byte[])editorMethod.HiddenMethodData;
                 hiddenData = Encoding.ASCII.GetString(hiddenRawData);
@@ -377,27 +365,18 @@ namespace Talrelor.ACQUITY
         /// </summary>
         private string TransformXml(string xml)
         {
-            string toReturn = string.Empty;
-            try
-            {
-                TextReader stringReader = new StringReader(xml);
-                XmlTextReader reader = new XmlTextReader(stringReader);
-                // With no resolver, the reader fetches no external DTDs or entities.
-                reader.XmlResolver = null;
-                XPathDocument document = new XPathDocument(reader);
-                XslCompiledTransform transform = new XslCompiledTransform();
-                transform.Load(AcquitySettings.HTMLDirectory + "\\ACQ-AAO\\FieldDefToAcqMethod.xslt");
-                StringBuilder builder = new StringBuilder();
-                TextWriter writer = new StringWriter(builder);
-                transform.Transform(document, null, writer);
+            TextReader stringReader = new StringReader(xml);
+            XmlTextReader reader = new XmlTextReader(stringReader);
+            // With no resolver, the reader fetches no external DTDs or entities.
+            reader.XmlResolver = null;
+            XPathDocument document = new XPathDocument(reader);
+            XslCompiledTransform transform = new XslCompiledTransform();
+            transform.Load(AcquitySettings.HTMLDirectory + "\\ACQ-AAO\\FieldDefToAcqMethod.xslt");
+            StringBuilder builder = new StringBuilder();
+            TextWriter writer = new StringWriter(builder);
+            transform.Transform(document, null, writer);
 
-                toReturn = builder.ToString();
-            }
-            catch (Exception ex)
-            { 
-                throw;
-            }
-            return toReturn;
+            return builder.ToString();
         }
 
         #region Windows Form Designer generated code

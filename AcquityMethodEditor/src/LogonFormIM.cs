@@ -131,9 +131,9 @@ namespace Talrelor.ACQUITY
 			Close();
 		}
 
-		public void setDomains(string[] domaineCache, string currentDomainName, string currentUserName)
+		public void setDomains(string[] domainNameCache, string currentDomainName, string currentUserName)
 		{
-			domainNameCombo.Items.AddRange(domaineCache);
+			domainNameCombo.Items.AddRange(domainNameCache);
 			domainNameCombo.Text = currentDomainName;
 			userNameText.Text = currentUserName;
 
